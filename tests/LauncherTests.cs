@@ -14,7 +14,7 @@ public class LauncherTests : IDisposable {
         string built = typeof(LauncherTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "LauncherDir").Value;
         foreach (string file in new[] { "Launcher.exe", "runtime/ac4.exe" }) {
-            Write(file);
+            Write(file); // makes its folder; the copy then replaces it
             File.Copy(Path.Combine(built, file), Path.Combine(folder, file), true);
         }
     }
